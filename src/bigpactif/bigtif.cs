@@ -1,0 +1,218 @@
+using System;
+using System.IO;
+using System.Runtime.InteropServices;
+
+namespace bigpactif
+{
+	/// <summary>
+	/// Reads a little-endian TIFF and decodes PackBits strips one row at a time into row, carrying
+	/// bytes that spill past a row's width into next_row.
+	/// </summary>
+	public class bigtif
+	{
+		private bool little_endian;
+
+		private bool is_tif;
+
+		private FileStream fs;
+
+		private BinaryReader fin;
+
+		private bool open_success;
+
+		private string input_tiff_file_name;
+
+		private unsafe image_file_header* ifh;
+
+		private unsafe image_file_directory* ifd;
+
+		private uint image_width;
+
+		private uint image_height;
+
+		private uint strip_offset;
+
+		private uint compression;
+
+		private uint bits_per_sample;
+
+		private uint photometric;
+
+		private uint file_pointer;
+
+		public string input_file
+		{
+			get
+			{
+				return input_tiff_file_name;
+			}
+			set
+			{
+				input_tiff_file_name = value;
+			}
+		}
+
+		public uint height => image_height;
+
+		public uint width => image_width;
+
+		public long file_position => fin.BaseStream.Position;
+
+		public long file_size => fin.BaseStream.Length;
+
+		public byte[] row;
+
+		public byte[] next_row;
+
+		public uint next_row_overflow;
+
+		public unsafe bigtif()
+		{
+			ifh = (image_file_header*)Module1.@new(8u);
+			ifd = (image_file_directory*)Module1.@new(12u);
+			// uint.MaxValue marks that no row has been read yet, so the first read_row seeks to
+			// the image data.
+			next_row_overflow = uint.MaxValue;
+		}
+
+		public void open()
+		{
+			open_success = true;
+			FileStream fileStream = new FileStream(input_tiff_file_name, FileMode.Open, FileAccess.Read, FileShare.Read, 128000);
+			fs = fileStream;
+			fin = new BinaryReader(fileStream);
+		}
+
+		public void close()
+		{
+			open_success = false;
+			fin.Close();
+			next_row_overflow = uint.MaxValue;
+		}
+
+		public unsafe void read_ifh()
+		{
+			byte[] array = fin.ReadBytes(2);
+			is_tif = true;
+			// The first two bytes are 73,73 for little-endian and 77,77 for big-endian; anything
+			// else clears is_tif.
+			if (array[0] == 73 && array[1] == 73)
+			{
+				little_endian = true;
+			}
+			else if (array[0] == 77 && array[1] == 77)
+			{
+				little_endian = false;
+			}
+			else
+			{
+				is_tif = false;
+			}
+			ifh->version = fin.ReadUInt16();
+			ifh->first_ifd_offset = (int)fin.ReadUInt32();
+			if (!little_endian)
+			{
+				Console.WriteLine("Haven't implemented big endian tiffs");
+				is_tif = false;
+			}
+		}
+
+		public void move_to_start_image_data()
+		{
+			if (is_tif)
+			{
+				uint offset = strip_offset;
+				// A zero offset leaves the stream where it is instead of seeking to the file
+				// start.
+				if (offset != 0)
+				{
+					fin.BaseStream.Seek(offset, SeekOrigin.Begin);
+				}
+			}
+		}
+
+		[return: MarshalAs(UnmanagedType.U1)]
+		public bool read_row()
+		{
+			if (compression != 32773)
+			{
+				return false;
+			}
+			// Only the first call after construction or close seeks; later rows continue from the
+			// current stream position.
+			if (next_row_overflow == uint.MaxValue)
+			{
+				next_row_overflow = 0u;
+				move_to_start_image_data();
+			}
+			// Bytes left over from a run that crossed the previous row's end start this row.
+			for (uint index = 0u; index < next_row_overflow; index++)
+			{
+				row[index] = next_row[index];
+			}
+			uint column = next_row_overflow;
+			next_row_overflow = 0u;
+			try
+			{
+				while (column < image_width)
+				{
+					sbyte header = fin.ReadSByte();
+					int count = header;
+					if (count < 0)
+					{
+						// A header of -128 carries no data and is skipped.
+						if (count == -128)
+						{
+							continue;
+						}
+						// A negative header n repeats the next byte 1-n times, so -3 gives 4
+						// copies.
+						count = 1 - count;
+						byte value = fin.ReadByte();
+						for (int k = 0; k < count; k++)
+						{
+							if (column < image_width)
+							{
+								row[column] = value;
+								column = column + 1;
+							}
+							else
+							{
+								next_row[next_row_overflow] = value;
+								next_row_overflow = next_row_overflow + 1;
+							}
+						}
+						continue;
+					}
+					// A header n of 0 to 127 copies the next n+1 literal bytes.
+					count = count + 1;
+					byte[] array = fin.ReadBytes(count);
+					for (int j = 0; j < count; j++)
+					{
+						if (column < image_width)
+						{
+							row[column] = array[j];
+							column = column + 1;
+						}
+						else
+						{
+							next_row[next_row_overflow] = array[j];
+							next_row_overflow = next_row_overflow + 1;
+						}
+					}
+				}
+				return true;
+			}
+			catch (Exception)
+			{
+				// When the stream runs out, the row is cleared to zero, so later calls write black
+				// rows.
+				for (int i = 0; i < image_width; i++)
+				{
+					row[i] = 0;
+				}
+				return false;
+			}
+		}
+	}
+}
