@@ -6,7 +6,7 @@ using bigpactif;
 
 internal class Module1
 {
-	[DllImport("", CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("libc", EntryPoint = "malloc", CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern unsafe void* @new(uint size);
 

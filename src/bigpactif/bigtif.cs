@@ -40,6 +40,8 @@ namespace bigpactif
 
 		private uint file_pointer;
 
+		private ushort entry_count;
+
 		public string input_file
 		{
 			get
@@ -114,6 +116,74 @@ namespace bigpactif
 			{
 				Console.WriteLine("Haven't implemented big endian tiffs");
 				is_tif = false;
+			}
+		}
+
+		public unsafe void read_ifd()
+		{
+			if (is_tif)
+			{
+				fin.BaseStream.Seek(ifh->first_ifd_offset, SeekOrigin.Begin);
+				entry_count = fin.ReadUInt16();
+				// The entries follow their count; decode_ifd reads each from file_pointer.
+				file_pointer = (uint)fin.BaseStream.Position;
+			}
+		}
+
+		public unsafe void decode_ifd()
+		{
+			if (is_tif)
+			{
+				for (int index = 0; index < entry_count; index++)
+				{
+					// Each entry is read from file_pointer, since a strip offset array moves the stream
+					// away.
+					fin.BaseStream.Seek(file_pointer, SeekOrigin.Begin);
+					ifd->tag = fin.ReadUInt16();
+					ifd->type = fin.ReadUInt16();
+					ifd->count = fin.ReadUInt32();
+					ifd->value_offset = fin.ReadUInt32();
+					file_pointer = file_pointer + 12;
+					uint value = ifd->value_offset;
+					uint size = 4u;
+					// A SHORT (type 3) value sits in the low 16 bits of the value field.
+					if (ifd->type == 3)
+					{
+						value = value & 0xFFFF;
+						size = 2u;
+					}
+					switch (ifd->tag)
+					{
+						case 256:
+							image_width = value;
+							break;
+						case 257:
+							image_height = value;
+							break;
+						case 258:
+							bits_per_sample = value;
+							break;
+						case 259:
+							compression = value;
+							break;
+						case 262:
+							photometric = value;
+							break;
+						case 273:
+							strip_offset = value;
+							// Offsets that don't fit in the four value bytes stand in an array that the
+							// entry points at, and the first of them is taken.
+							if (ifd->count * size > 4)
+							{
+								fin.BaseStream.Seek(ifd->value_offset, SeekOrigin.Begin);
+								strip_offset = size == 2 ? fin.ReadUInt16() : fin.ReadUInt32();
+							}
+							break;
+					}
+				}
+				row = new byte[image_width];
+				// One PackBits run or literal writes at most 128 bytes, so no more can spill past a row.
+				next_row = new byte[128];
 			}
 		}
 
