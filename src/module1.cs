@@ -6,9 +6,9 @@ using bigpactif;
 
 internal class Module1
 {
-	[DllImport("libc", EntryPoint = "malloc", CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("libc", CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
-	public static extern unsafe void* @new(uint size);
+	public static extern unsafe void* malloc(uint size);
 
 	internal static int Main(string[] args)
 	{

@@ -70,8 +70,8 @@ namespace bigpactif
 
 		public unsafe bigtif()
 		{
-			ifh = (image_file_header*)Module1.@new(8u);
-			ifd = (image_file_directory*)Module1.@new(12u);
+			ifh = (image_file_header*)Module1.malloc(8u);
+			ifd = (image_file_directory*)Module1.malloc(12u);
 			// uint.MaxValue marks that no row has been read yet, so the first read_row seeks to
 			// the image data.
 			next_row_overflow = uint.MaxValue;
