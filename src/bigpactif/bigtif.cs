@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Runtime.InteropServices;
 
 namespace bigpactif
 {
@@ -201,7 +200,6 @@ namespace bigpactif
 			}
 		}
 
-		[return: MarshalAs(UnmanagedType.U1)]
 		public bool read_row()
 		{
 			if (compression != 32773)
