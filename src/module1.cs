@@ -31,9 +31,7 @@ internal class Module1
 		tif.decode_ifd();
 
 		long fileSize = tif.file_size;
-		uint columns = tif.width;
-		uint rows = tif.height;
-		Console.WriteLine("Dimension " + rows.ToString() + " rows x " + columns.ToString() + " cols");
+		Console.WriteLine("Dimension " + tif.height.ToString() + " rows x " + tif.width.ToString() + " cols");
 
 		BinaryWriter output;
 		try

@@ -79,9 +79,8 @@ namespace bigpactif
 		public void open()
 		{
 			open_success = true;
-			FileStream fileStream = new FileStream(input_tiff_file_name, FileMode.Open, FileAccess.Read, FileShare.Read, 128000);
-			fs = fileStream;
-			fin = new BinaryReader(fileStream);
+			fs = new FileStream(input_tiff_file_name, FileMode.Open, FileAccess.Read, FileShare.Read, 128000);
+			fin = new BinaryReader(fs);
 		}
 
 		public void close()
@@ -190,12 +189,11 @@ namespace bigpactif
 		{
 			if (is_tif)
 			{
-				uint offset = strip_offset;
 				// A zero offset leaves the stream where it is instead of seeking to the file
 				// start.
-				if (offset != 0)
+				if (strip_offset != 0)
 				{
-					fin.BaseStream.Seek(offset, SeekOrigin.Begin);
+					fin.BaseStream.Seek(strip_offset, SeekOrigin.Begin);
 				}
 			}
 		}
