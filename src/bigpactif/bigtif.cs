@@ -92,15 +92,15 @@ namespace bigpactif
 
 		public unsafe void read_ifh()
 		{
-			byte[] array = fin.ReadBytes(2);
+			byte[] byte_order = fin.ReadBytes(2);
 			is_tif = true;
 			// The first two bytes are 73,73 for little-endian and 77,77 for big-endian; anything
 			// else clears is_tif.
-			if (array[0] == 73 && array[1] == 73)
+			if (byte_order[0] == 73 && byte_order[1] == 73)
 			{
 				little_endian = true;
 			}
-			else if (array[0] == 77 && array[1] == 77)
+			else if (byte_order[0] == 77 && byte_order[1] == 77)
 			{
 				little_endian = false;
 			}
@@ -252,17 +252,17 @@ namespace bigpactif
 					}
 					// A header n of 0 to 127 copies the next n+1 literal bytes.
 					count = count + 1;
-					byte[] array = fin.ReadBytes(count);
+					byte[] literal = fin.ReadBytes(count);
 					for (int j = 0; j < count; j++)
 					{
 						if (column < image_width)
 						{
-							row[column] = array[j];
+							row[column] = literal[j];
 							column = column + 1;
 						}
 						else
 						{
-							next_row[next_row_overflow] = array[j];
+							next_row[next_row_overflow] = literal[j];
 							next_row_overflow = next_row_overflow + 1;
 						}
 					}
